@@ -138,7 +138,9 @@ namespace UERegister
                             Console.WriteLine("Version " + sVerKey + " @ \"" + sPath + "\"");
                             found = false;
                         }
+                        verKey.Close();
                     }
+                    rk.Close();
                 }
             }
             if (found == true)
@@ -168,6 +170,11 @@ namespace UERegister
                         keyNotNamed.Add(subKey + " @ \"" + path + "\"");
                     }
                 }
+                engineKeyHKCU.Close();
+            }
+            if (engineKeyHKLM != null)
+            {
+                engineKeyHKLM.Close();
             }
 
             if (keyNamed.Count > 0)
@@ -346,6 +353,7 @@ namespace UERegister
             if (engineKeyHKCU == null)
             {
                 Console.WriteLine("Unable to create the required registry entry 'Software\\Epic Games\\Unreal Engine'");
+                engineKeyHKLM.Close();
                 return;
             }
 
@@ -358,6 +366,8 @@ namespace UERegister
             if (engineKeyBuilds == null)
             {
                 Console.WriteLine("Unable to create the required registry entry 'Software\\Epic Games\\Unreal Engine\\Builds'");
+                engineKeyHKCU.Close();
+                engineKeyHKLM.Close();
                 return;
             }
 
@@ -381,6 +391,9 @@ namespace UERegister
                 engineKeyCU.SetValue(Key, Directory);
                 engineKeyCU.Close();
             }
+            engineKeyBuilds.Close();
+            engineKeyHKCU.Close();
+            engineKeyHKLM.Close();
         }
 
         static void RemoveBuild()
