@@ -330,44 +330,44 @@ namespace UERegister
             Console.WriteLine("Updated!");
 
             
-            RegistryKey engineKeyHKCU = null;
+            RegistryKey engineKeyUnrealEngine = null;
             RegistryKey engineKeyBuilds = null;
-            RegistryKey engineKeyHKLM = Registry.CurrentUser.OpenSubKey("Software\\Epic Games\\", true);
-            if (engineKeyHKLM == null)
+            RegistryKey engineKeyEpicGames = Registry.CurrentUser.OpenSubKey("Software\\Epic Games\\", true);
+            if (engineKeyEpicGames == null)
             {
-                engineKeyHKLM = Registry.CurrentUser.OpenSubKey("Software", true).CreateSubKey("Epic Games");
+                engineKeyEpicGames = Registry.CurrentUser.OpenSubKey("Software", true).CreateSubKey("Epic Games");
             }
 
-            if (engineKeyHKLM == null)
+            if (engineKeyEpicGames == null)
             {
                 Console.WriteLine("Unable to create the required registry entry 'Software\\Epic Games'");
                 return;
             }
 
-            engineKeyHKCU = Registry.CurrentUser.OpenSubKey("Software\\Epic Games\\Unreal Engine", true);
-            if (engineKeyHKCU == null)
+            engineKeyUnrealEngine = Registry.CurrentUser.OpenSubKey("Software\\Epic Games\\Unreal Engine", true);
+            if (engineKeyUnrealEngine == null)
             {
-                engineKeyHKCU = engineKeyHKLM.CreateSubKey("Unreal Engine");
+                engineKeyUnrealEngine = engineKeyEpicGames.CreateSubKey("Unreal Engine");
             }
 
-            if (engineKeyHKCU == null)
+            if (engineKeyUnrealEngine == null)
             {
                 Console.WriteLine("Unable to create the required registry entry 'Software\\Epic Games\\Unreal Engine'");
-                engineKeyHKLM.Close();
+                engineKeyEpicGames.Close();
                 return;
             }
 
             engineKeyBuilds = Registry.CurrentUser.OpenSubKey("Software\\Epic Games\\Unreal Engine\\Builds", true);
             if (engineKeyBuilds == null)
             {
-                engineKeyBuilds = engineKeyHKCU.CreateSubKey("Builds");
+                engineKeyBuilds = engineKeyUnrealEngine.CreateSubKey("Builds");
             }
 
             if (engineKeyBuilds == null)
             {
                 Console.WriteLine("Unable to create the required registry entry 'Software\\Epic Games\\Unreal Engine\\Builds'");
-                engineKeyHKCU.Close();
-                engineKeyHKLM.Close();
+                engineKeyUnrealEngine.Close();
+                engineKeyEpicGames.Close();
                 return;
             }
 
@@ -392,8 +392,8 @@ namespace UERegister
                 engineKeyCU.Close();
             }
             engineKeyBuilds.Close();
-            engineKeyHKCU.Close();
-            engineKeyHKLM.Close();
+            engineKeyUnrealEngine.Close();
+            engineKeyEpicGames.Close();
         }
 
         static void RemoveBuild()
