@@ -38,7 +38,7 @@ namespace UERegister
             {
                 for (int iPath = 1; iPath < args.Count(); iPath++)
                 {
-                    string testPath = args[iPath] as string;
+                    string testPath = args[iPath];
                     if (Directory.Exists(testPath) == true)
                     {
                         scanPaths.Add(testPath);
